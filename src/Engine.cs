@@ -53,7 +53,7 @@ namespace ShareKIT
         public event Action<string> StatusChanged, OfferChanged, HistoryAdded, FileReceived, ClipReceived;
         public event Action<int> ProgressChanged;
         public event Action<List<Peer>> PeersChanged;
-        public event Action IdentityChanged;
+        public event Action IdentityChanged, ProSent;
 
         public Engine(Store store)
         {
@@ -243,6 +243,16 @@ namespace ShareKIT
             if (!Store.SavePrefs(Prefs) && StatusChanged != null) StatusChanged("The settings could not be saved");
         }
 
+        // "Don't show this window again": kept in the prefs among the lines Store does not know.
+        const string ProNeverLine = "ProNever=YES\n";
+        public void ProNever()
+        {
+            Post(delegate {
+                if (!Prefs.Extra.Contains(ProNeverLine)) Prefs.Extra += ProNeverLine;
+                Store.SavePrefs(Prefs);
+            });
+        }
+
         public void SetDetails(bool on)
         {
             Prefs.Details = on;
@@ -351,7 +361,12 @@ namespace ShareKIT
                 if (Receiver.Finished) { if (HistoryAdded != null) HistoryAdded(Receiver.Summary); Receiver.Finished = false; }
 
                 Sender.Process(read, write, fail);
-                if (Sender.Finished) { if (HistoryAdded != null) HistoryAdded(Sender.Summary); Sender.Finished = false; }
+                if (Sender.Finished) {
+                    if (HistoryAdded != null) HistoryAdded(Sender.Summary);
+                    // The Pro note follows a send that arrived and has nothing queued after it.
+                    if (Sender.Sent && !Sender.Waiting && !Prefs.Extra.Contains(ProNeverLine) && ProSent != null) ProSent();
+                    Sender.Finished = false;
+                }
                 Sender.Tick(Discover, now, Receiver.State != RecvState.Idle);
                 if (Sender.Changed) { Status(Sender.Status); Progress(Sender.Busy ? (int)Sender.PercentDone : -1); Sender.Changed = false; }
 

@@ -409,7 +409,8 @@ namespace ShareKIT {
         // it unless the content needs more.
         protected override void OnLayout(LayoutEventArgs e) {
             base.OnLayout(e);
-            if (fitting) return;
+            // Mono lays out as soon as the constructor sets Font, before the panels exist.
+            if (fitting || tilesView == null) return;
             fitting = true;
             // The finally block makes sure the guard is cleared even if Fit throws, so later
             // layouts still fit the window.
@@ -464,9 +465,12 @@ namespace ShareKIT {
             base.OnHandleCreated(e);
             // With revert false the window's own copy of the system menu is returned, so the added
             // entries affect only this window.
-            IntPtr menu = GetSystemMenu(Handle, false);
-            AppendMenu(menu, 0x800, UIntPtr.Zero, null);        // separator
-            AppendMenu(menu, 0, (UIntPtr)(uint)SysAbout, "About ShareKIT...");
+            // Without user32 (Mono) there is no system menu to add to.
+            try {
+                IntPtr menu = GetSystemMenu(Handle, false);
+                AppendMenu(menu, 0x800, UIntPtr.Zero, null);        // separator
+                AppendMenu(menu, 0, (UIntPtr)(uint)SysAbout, "About ShareKIT...");
+            } catch (Exception) { }
         }
 
         // The About entry of the system menu, and the window's resize rules.
@@ -1168,6 +1172,7 @@ namespace ShareKIT {
                 // Somebody needs an answer: up from a minimize, to the
                 // front of the stack, and a flash of the taskbar button.
                 if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal;
+                try {
                 if (first) {
                     // Front of the stack, but never active - the focus
                     // belongs to whoever is using the screen right now.
@@ -1183,6 +1188,7 @@ namespace ShareKIT {
                 pulse.Count = 0;
                 pulse.Timeout = 0;
                 FlashWindowEx(ref pulse);
+                } catch (Exception) { }         // no user32 (Mono): the banner alone asks
             }
             Refresh2();
         }
@@ -1191,7 +1197,7 @@ namespace ShareKIT {
         /// A negative value ends the transfer and disarms the close guard, so the next transfer
         /// asks again.
         /// </summary>
-        private void SetProgress(int p) { progress = p; if (p < 0) quitArmed = false; Refresh2(); }
+        private void SetProgress(int p) { progress = p; if (p < 0) { quitArmed = false; hint = null; } Refresh2(); }
 
         /// <summary>
         /// One-second hint, used for click feedback.
@@ -1288,7 +1294,7 @@ namespace ShareKIT {
 
         private void Tick() {
             // Renewed on every tick while a transfer runs.
-            if (progress >= 0) SetThreadExecutionState(1);
+            try { if (progress >= 0) SetThreadExecutionState(1); } catch (Exception) { }   // no kernel32 under Mono
             // The hint is cleared here, before Refresh2, so an expired hint is never drawn again.
             if (hint != null && DateTime.UtcNow >= hintUntil) hint = null;
             Blink(false);

@@ -872,6 +872,9 @@ namespace ShareKIT
 
         public bool OfferPending { get { return State == RecvState.Offered; } }
 
+        // Something is coming in, so a send waits its turn (as Engine's Sender.Tick does).
+        public bool Holding { get { return State != RecvState.Idle; } }
+
         // The offer being decided on continues the last drag - same sender,
         // same client, arrived promptly, and still going to the same folder.
         // A clipboard offer is never a run member.

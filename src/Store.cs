@@ -142,11 +142,13 @@ namespace ShareKIT
         public static string DownloadsFolder()
         {
             IntPtr raw;
-            if (SHGetKnownFolderPath(new Guid("374DE290-123F-4565-9164-39C4925E467B"), 0, IntPtr.Zero, out raw) == 0) {
-                string path = Marshal.PtrToStringUni(raw);
-                Marshal.FreeCoTaskMem(raw);
-                return path;
-            }
+            try {
+                if (SHGetKnownFolderPath(new Guid("374DE290-123F-4565-9164-39C4925E467B"), 0, IntPtr.Zero, out raw) == 0) {
+                    string path = Marshal.PtrToStringUni(raw);
+                    Marshal.FreeCoTaskMem(raw);
+                    return path;
+                }
+            } catch (DllNotFoundException) { } catch (EntryPointNotFoundException) { }   // not Windows (Mono)
             return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
         }
     }
