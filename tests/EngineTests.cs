@@ -71,6 +71,7 @@ namespace ShareKIT.Tests
                     Assert.Contains("notes.txt", shown);
                     Assert.Contains("5 bytes", shown);
                 }
+                Copy.WaitFor(() => !b.Engine.Receiver.Holding, "the withdrawn offer");
                 string big = Encoding.ASCII.GetString(Ask(b.Engine.Port, "SKIT/1 OFFER\nName: " + new string('a', 1100)));
                 Assert.StartsWith("SKIT/1 ERROR headers too long", big);
                 string eager = Encoding.ASCII.GetString(Ask(b.Engine.Port, "SKIT/1 OFFER\nId: 1\nFile: a\nSize: 3\n\nabc"));
