@@ -220,9 +220,9 @@ namespace ShareKIT {
             peerTiles = new List<Tile>();
             peers = new List<Peer>();
             selected = new List<uint>();
-            askBox = new GroupBox();
+            askBox = new FitBox();
             askText = new Label();
-            offerBox = new GroupBox();
+            offerBox = new FitBox();
             offerHead = new Label();
             offerText = new Label();
             status = new StatusLine();
@@ -233,7 +233,7 @@ namespace ShareKIT {
             portBox = new TextBox();
             dirBox = new TextBox();
             shareText = new Label();
-            checkBox = new GroupBox();
+            checkBox = new FitBox();
             checkReport = new Label();
             historyBox = new GroupBox();
             history = new ListBox();
@@ -496,6 +496,15 @@ namespace ShareKIT {
             }
         }
 
+        // Mono sizes an AutoSize GroupBox from its docked child's bounds, so each layout adds the
+        // frame again and the window grows; there the child's own preferred size is used.
+        private class FitBox : GroupBox {
+            public override Size GetPreferredSize(Size proposed) {
+                if (Type.GetType("Mono.Runtime") == null || Controls.Count == 0) return base.GetPreferredSize(proposed);
+                return Controls[0].GetPreferredSize(Size.Empty) + Size - DisplayRectangle.Size;
+            }
+        }
+
         // ------------------------------------------------------------ offers
 
         private void BuildOffer() {
@@ -645,7 +654,7 @@ namespace ShareKIT {
         }
 
         private void BuildDetails() {
-            GroupBox box = new GroupBox();
+            GroupBox box = new FitBox();
             box.Text = "This Machine";
             // Only the group caption is bold; the inner grid resets its font so the fields and
             // labels stay normal.
@@ -1257,6 +1266,11 @@ namespace ShareKIT {
             try {
                 // Opens Explorer with the received file selected. If the file is gone, its folder
                 // is opened; if that is gone too, or Explorer fails to start, the window beeps.
+                if (Environment.OSVersion.Platform == PlatformID.Unix) {
+                    // Mono has no Explorer: the desktop's own opener shows the folder.
+                    System.Diagnostics.Process.Start("xdg-open", "\"" + Path.GetDirectoryName(openFile) + "\"");
+                    return;
+                }
                 if (File.Exists(openFile)) {
                     System.Diagnostics.Process.Start("explorer.exe", "/select,\"" + openFile + "\"");
                     return;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -196,6 +197,17 @@ namespace ShareKIT.Tests
                         form.Show();
                         Application.DoEvents();
                         Assert.True(form.Visible);
+                        // Showing Properties a second time must not grow the window again.
+                        Button props = Find(form, "Properties");
+                        var heights = new List<int>();
+                        for (int i = 0; i < 4; i++)
+                        {
+                            props.PerformClick();
+                            for (int j = 0; j < 5; j++) { Application.DoEvents(); Thread.Sleep(50); }
+                            heights.Add(form.Height);
+                        }
+                        Assert.Equal(heights[0], heights[2]);
+                        Assert.Equal(heights[1], heights[3]);
                     }
                 }
                 catch (Exception e) { failed = e; }
@@ -204,6 +216,17 @@ namespace ShareKIT.Tests
             t.Start();
             t.Join();
             Assert.Null(failed);
+        }
+
+        static Button Find(Control c, string text)
+        {
+            foreach (Control child in c.Controls)
+            {
+                if (child is Button && child.Text == text) return (Button)child;
+                Button b = Find(child, text);
+                if (b != null) return b;
+            }
+            return null;
         }
     }
 }
