@@ -38,7 +38,7 @@ namespace ShareKIT
         int offerSent, chunk, chunkSent, replyLength, replyScan;
         uint runPeer;                            // consecutive files that reached one machine
         int runCount;
-        long runBytes;
+        long runBytes, runDoneAt;
 
         public Sender(byte[] sharedBuffer) { buffer = sharedBuffer; }
 
@@ -108,11 +108,12 @@ namespace ShareKIT
         // A transfer over: ok or not, it goes to the history.
         void End(string text, bool ok)
         {
-            if (ok) {
-                if (runCount > 0 && runPeer == PeerId) { runCount++; runBytes += size; }
+            if (ok && job.Clip == null) {            // clipboard text is never a run member
+                if (runCount > 0 && runPeer == PeerId && Wire.Now - runDoneAt <= Receiver.RunGapSecs) { runCount++; runBytes += size; }
                 else { runCount = 1; runBytes = size; runPeer = PeerId; }
+                runDoneAt = Wire.Now;
                 if (runCount > 1) text = string.Format(Texts.SendSentRun, runCount, Wire.FormatSize(runBytes), peerName);
-            } else runCount = 0;
+            } else if (!ok) runCount = 0;
             Close();
             Sent = ok;
             Summary = text;

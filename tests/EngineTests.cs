@@ -134,6 +134,9 @@ namespace ShareKIT.Tests
                 if (b.Clips.Count == 0) b.Engine.Post(b.Engine.Accept);
                 Copy.WaitFor(() => { lock (b) return b.Clips.Count == 1; }, "the clip");
                 Assert.Equal("one\r\ntwo", b.Clips[0]);
+                // The clip that follows the file to the same machine is not counted into its run.
+                Copy.WaitFor(() => { lock (a) return a.Statuses.Any(s => s.StartsWith("Sent \u0001Clipboard\u0002 (")); }, "the clip's report");
+                lock (a) Assert.DoesNotContain(a.Statuses, s => s.StartsWith("Sent 2 files"));
 
                 Assert.Single(Directory.GetFiles(b.Inbox));
             }
