@@ -425,6 +425,7 @@ namespace ShareKIT
                   "Could not rename the received file - it was removed");
               return; }
             partPath = "";
+            bool inRun = InRun;                 // asked before LastFile names this file
             LastFile = finalPath; lastOffered = fileName;
             GotFile = true;
 
@@ -445,7 +446,7 @@ namespace ShareKIT
             NoteFinished();
 
             long now = Wire.Now;
-            if (InRun) { runCount++; runBytes += Size; }
+            if (inRun) { runCount++; runBytes += Size; }
             else       { runCount = 1; runBytes = Size; }
             runSender = SenderId;
             runAddress = clientAddress;

@@ -138,6 +138,19 @@ namespace ShareKIT.Tests
                 Copy.WaitFor(() => { lock (a) return a.Statuses.Any(s => s.StartsWith("Sent \u0001Clipboard\u0002 (")); }, "the clip's report");
                 lock (a) Assert.DoesNotContain(a.Statuses, s => s.StartsWith("Sent 2 files"));
 
+                // A later file for another drawer is asked about and counted apart from the run.
+                string other = Path.Combine(b.Dir, "other");
+                b.Engine.Post(() => { b.Engine.Receiver.AddDrawer("other", other, false); b.Engine.Discover.SetDrawers(b.Engine.Receiver.DrawerLabels()); });
+                Copy.WaitFor(() => { lock (a) return a.Peers.Exists(p => p.Id == to && p.Drawers.Contains("other")); }, "the new drawer");
+                int drawer; lock (a) drawer = Array.IndexOf(a.Peers.First(p => p.Id == to).Drawers, "other");
+                offers = b.Offers.Count;
+                a.Engine.Post(() => { a.Engine.PickDrawer(to, drawer); a.Engine.Send(source, to, false); });
+                Copy.WaitFor(() => { lock (b) return b.Offers.Count > offers; }, "the offer for the other drawer");
+                b.Engine.Post(b.Engine.Accept);
+                Copy.WaitFor(() => { lock (b) return b.Files.Count == 2; }, "the second file");
+                Assert.Equal(other, Path.GetDirectoryName(b.Files[1]));
+                lock (b) Assert.DoesNotContain(b.Statuses, s => s.StartsWith("Received 2 files"));
+
                 Assert.Single(Directory.GetFiles(b.Inbox));
             }
         }
