@@ -215,15 +215,15 @@ namespace ShareKIT
             Shown += (s, a) => engine.Post(() => engine.Discover.Changed = true);
 
             // Engine events arrive on other threads; Ui marshals each one to the window thread.
-            engine.StatusChanged += t => Ui(() => { statusText = t; Refresh2(); });
+            engine.StatusChanged += t => Ui(() => { statusText = t; ShowStatus(); });
             // openFor records the status text of the moment the file arrived, which ties the Open
             // button to that line.
-            engine.FileReceived += path => Ui(() => { openFile = path; openFor = statusText; Refresh2(); });
+            engine.FileReceived += path => Ui(() => { openFile = path; openFor = statusText; ShowStatus(); });
             engine.ClipReceived += text => Ui(() =>
             {
                 // The clipboard can be held by another process, and then SetText throws.
                 try { Clipboard.SetText(text); }
-                catch (Exception) { statusText = "The clipboard could not be used"; Refresh2(); }
+                catch (Exception) { statusText = "The clipboard could not be used"; ShowStatus(); }
             });
             engine.OfferChanged += t => Ui(() => ShowOffer(t));
             engine.ProgressChanged += p => Ui(() => SetProgress(p));
@@ -240,14 +240,14 @@ namespace ShareKIT
                     statusText = engine.Discover.OwnAddress != 0
                         ? "Drop files on a machine to send them"
                         : "No address yet - others may not see this one";
-                    Refresh2();
+                    ShowStatus();
                 }
             });
 
             // Without an own address, the idle text warns that others may not find this machine.
             if (engine.Discover.OwnAddress == 0) statusText = "No address yet - others may not see this one";
             detailsOn = engine.Prefs.Details;
-            FillDetails(); BuildTiles(); ApplyDetails(); Refresh2();
+            FillDetails(); BuildTiles(); ApplyDetails(); ShowStatus();
 
             timer.Interval = 100;
             timer.Tick += (s, a) => Tick();
@@ -482,7 +482,7 @@ namespace ShareKIT
                 engine.Release(more);
                 // The receiver state is read on the engine's side, then reported back through Ui.
                 if (engine.Receiver.State != RecvState.Idle)
-                    Ui(() => { statusText = "Queued until the incoming file is done"; Refresh2(); });
+                    Ui(() => { statusText = "Queued until the incoming file is done"; ShowStatus(); });
             });
         }
 
@@ -538,7 +538,7 @@ namespace ShareKIT
                 {
                     statusText = "The port must be 1 to 65535, but not 8485";
                     portBox.Text = engine.Port.ToString();
-                    Refresh2();
+                    ShowStatus();
                     return;
                 }
                 // Safe to cast, because the port is at most 65535 at this point.
@@ -809,7 +809,7 @@ namespace ShareKIT
             ApplyRows();
             grid.ResumeLayout();
             UpdateLooks();
-            Refresh2();
+            ShowStatus();
         }
 
         void UpdateLooks()
@@ -900,7 +900,7 @@ namespace ShareKIT
             }
             string text = "";
             try { if (Clipboard.ContainsText()) text = Clipboard.GetText(); }
-            catch (Exception) { statusText = "The clipboard could not be used"; Refresh2(); return; }
+            catch (Exception) { statusText = "The clipboard could not be used"; ShowStatus(); return; }
             // held is computed before the Post, on the window thread, because selected is not
             // touched from the engine.
             bool held = AskFirst(peer);
@@ -918,7 +918,7 @@ namespace ShareKIT
                     else if (!held && receiving) statusText = "Queued until the incoming file is done";
                     // A refused clipboard send takes the ask back down, since nothing is held.
                     if (held && got != 0) HideAsk();
-                    Refresh2();
+                    ShowStatus();
                 });
             });
         }
@@ -936,7 +936,7 @@ namespace ShareKIT
             if (folders && files.Count == 0)
             {
                 statusText = "Only files can be sent - not drawers or disks";
-                Refresh2();
+                ShowStatus();
                 return;
             }
             var list = files.ToArray();
@@ -962,7 +962,7 @@ namespace ShareKIT
                     if (full) statusText = "Only 64 files at a time - the rest were not queued";
                     // If nothing was held, there is nothing for the ask to release.
                     if (held && queued == 0) HideAsk();
-                    Refresh2();
+                    ShowStatus();
                 });
             });
         }
@@ -994,7 +994,7 @@ namespace ShareKIT
                 statusText = peers.Count == 0
                     ? "No other machine(s) found yet"
                     : "Drop the file on a Nearby machine to send it there";
-                Refresh2();
+                ShowStatus();
                 return;
             }
             Queue(paths, peer, AskFirst(peer));
@@ -1031,7 +1031,7 @@ namespace ShareKIT
                 info.Timeout = 0;
                 FlashWindowEx(ref info);
             }
-            Refresh2();
+            ShowStatus();
         }
 
         void SetProgress(int p)
@@ -1039,14 +1039,14 @@ namespace ShareKIT
             progress = p;
             // The end of a transfer disarms the second-close abort and clears its hint.
             if (p < 0) { quitArmed = false; hint = null; }
-            Refresh2();
+            ShowStatus();
         }
 
         void SetHint(string text)
         {
             hint = text;
             hintUntil = DateTime.UtcNow.AddSeconds(1);
-            Refresh2();
+            ShowStatus();
         }
 
         // The Transfer History box, one entry per line.
@@ -1112,7 +1112,7 @@ namespace ShareKIT
             SystemSounds.Beep.Play();
         }
 
-        void Refresh2()
+        void ShowStatus()
         {
             // The offer takes the status row's place while it is up.
             statusRow.Visible = offer == null;		// the bar while idle, the offer in its place
@@ -1142,7 +1142,7 @@ namespace ShareKIT
             if (hint != null && DateTime.UtcNow >= hintUntil) hint = null;
             Blink(false);
             UpdateLooks();
-            Refresh2();
+            ShowStatus();
         }
 
         void Blink(bool now)

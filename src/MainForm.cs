@@ -4,7 +4,7 @@
  * report. User actions are handed to the engine through engine.Post. Engine events come back
  * through Ui, which uses BeginInvoke to run them on the window's thread. The fields statusText,
  * offer, progress, hint and openFile together decide what the status row shows, and changes to
- * them are followed by Refresh2. A 100 ms timer expires hints, blinks the offer head, animates
+ * them are followed by ShowStatus. A 100 ms timer expires hints, blinks the offer head, animates
  * tile looks and keeps the machine awake during transfers. BuildTiles rebuilds every tile only
  * when the peers or this machine's identity change, and OnLayout resizes the window to fit its
  * content after each layout pass.
@@ -130,7 +130,7 @@ namespace ShareKIT {
         private int statusWidth;
         /// <summary>
         /// Path of the last received file, and in openFor the status text that was showing when it
-        /// arrived. Refresh2 shows the Open drawer button only while statusText still equals
+        /// arrived. ShowStatus shows the Open drawer button only while statusText still equals
         /// openFor, so any later message hides it.
         /// </summary>
         private string openFile;
@@ -159,7 +159,7 @@ namespace ShareKIT {
         private string statusText;
         private string offer;
         /// <summary>
-        /// Otherwise a percentage; Refresh2 divides it by 100 for the status line.
+        /// Otherwise a percentage; ShowStatus divides it by 100 for the status line.
         /// </summary>
         private int progress;                       // -1 nothing going
         /// <summary>
@@ -348,11 +348,11 @@ namespace ShareKIT {
             };
 
             engine.ProSent += delegate { Ui(delegate { ShowPro(); }); };
-            engine.StatusChanged += delegate(string t) { Ui(delegate { statusText = t; Refresh2(); }); };
+            engine.StatusChanged += delegate(string t) { Ui(delegate { statusText = t; ShowStatus(); }); };
             engine.FileReceived += delegate(string path) {
                 // Keeps the path and the status text of that moment, so the Open drawer button
                 // lasts only as long as this message stands.
-                Ui(delegate { openFile = path; openFor = statusText; Refresh2(); });
+                Ui(delegate { openFile = path; openFor = statusText; ShowStatus(); });
             };
             engine.ClipReceived += delegate(string text) {
                 Ui(delegate {
@@ -361,7 +361,7 @@ namespace ShareKIT {
                     try { Clipboard.SetText(text); }
                     catch (Exception) {
                         statusText = "The clipboard could not be used";
-                        Refresh2();
+                        ShowStatus();
                     }
                 });
             };
@@ -379,7 +379,7 @@ namespace ShareKIT {
                     // error or transfer message that is showing stays in place.
                     if (statusText == "Drop files on a machine to send them" || statusText == NoAddress) {
                         statusText = engine.Discover.OwnAddress != 0 ? "Drop files on a machine to send them" : NoAddress;
-                        Refresh2();
+                        ShowStatus();
                     }
                 });
             };
@@ -390,7 +390,7 @@ namespace ShareKIT {
             FillDetails();
             BuildTiles();
             ApplyDetails();
-            Refresh2();
+            ShowStatus();
             timer.Interval = 100;
             timer.Tick += delegate { Tick(); };
             timer.Start();
@@ -422,20 +422,20 @@ namespace ShareKIT {
             // The tiles scroll once the window would grow past the screen.
             Rectangle screen = Screen.FromControl(this).WorkingArea;
             // Full size of the tile grid, as if nothing scrolled.
-            Size msg = grid.GetPreferredSize(Size.Empty);
+            Size gridSize = grid.GetPreferredSize(Size.Empty);
             // How far the window would reach past the working area (2 pixels spare) if the tile
             // view showed the whole grid. The tile view's current height is taken out because the
             // root's preferred size already counts it. For example: a 1000-pixel screen, a
             // 700-pixel window holding a 300-pixel view and a 600-pixel grid give over = 700 + 600
             // - 300 - 998 = 2.
-            int over = SizeFromClientSize(root.GetPreferredSize(Size.Empty)).Height + msg.Height
+            int over = SizeFromClientSize(root.GetPreferredSize(Size.Empty)).Height + gridSize.Height
                 - tilesView.Height - (screen.Height - 2);
             // With no overflow the view matches the grid. Otherwise it is cut by the overflow and
             // widened by a scrollbar, but never below 120 pixels (or the grid height if that is
             // smaller). In the example above, the height becomes max(598, 120) = 598.
-            tilesView.Size = over <= 0 ? msg : new Size(
-                msg.Width + SystemInformation.VerticalScrollBarWidth,
-                Math.Max(msg.Height - over, Math.Min(msg.Height, 120)));
+            tilesView.Size = over <= 0 ? gridSize : new Size(
+                gridSize.Width + SystemInformation.VerticalScrollBarWidth,
+                Math.Max(gridSize.Height - over, Math.Min(gridSize.Height, 120)));
             // Measured again after the tile view changed, then turned into a window size.
             Size rootNeeds = root.GetPreferredSize(Size.Empty);
             Size whole = SizeFromClientSize(rootNeeds);
@@ -641,7 +641,7 @@ namespace ShareKIT {
                 engine.Release(more);
                 // While a file is coming in, the release waits its turn.
                 if (engine.Receiver.Holding) {
-                    Ui(delegate { statusText = "Queued until the incoming file is done"; Refresh2(); });
+                    Ui(delegate { statusText = "Queued until the incoming file is done"; ShowStatus(); });
                 }
             });
         }
@@ -705,7 +705,7 @@ namespace ShareKIT {
                     || value < 1 || value > 65535 || value == 8485) {
                     statusText = "The port must be 1 to 65535, but not 8485";
                     portBox.Text = engine.Port.ToString();
-                    Refresh2();
+                    ShowStatus();
                     return;
                 }
                 // After SetPort the box shows engine.Port as the engine reports it, not the typed
@@ -866,13 +866,12 @@ namespace ShareKIT {
                 ? engine.Prefs.Name : engine.Name;
             if (!portBox.Focused) portBox.Text = engine.Port.ToString();
             if (!dirBox.Focused) dirBox.Text = engine.Prefs.ReceiveDir;
-            // This local hides the field of the same name; here it is the address number, and 0
-            // means none.
-            uint me = engine.Discover.OwnAddress;
-            shareText.Visible = me != 0;
-            if (me != 0) shareText.Text = string.Format(
+            // The address number; 0 means none.
+            uint address = engine.Discover.OwnAddress;
+            shareText.Visible = address != 0;
+            if (address != 0) shareText.Text = string.Format(
                 "Another computer without ShareKIT? Open\nhttp://{0}:{1} in its web browser.",
-                Discover.Address(me), engine.Port);
+                Discover.Address(address), engine.Port);
         }
 
         /// <summary>
@@ -985,7 +984,7 @@ namespace ShareKIT {
             ApplyRows();
             grid.ResumeLayout();
             UpdateLooks();
-            Refresh2();
+            ShowStatus();
         }
 
         // A pressed or selected tile shows the second page of its look.
@@ -1064,7 +1063,7 @@ namespace ShareKIT {
                 if (Clipboard.ContainsText()) text = Clipboard.GetText();
             } catch (Exception) {
                 statusText = "The clipboard could not be used";     // held by another program
-                Refresh2();
+                ShowStatus();
                 return;
             }
             bool held = AskFirst(peer);
@@ -1082,7 +1081,7 @@ namespace ShareKIT {
                     else if (got == 3) statusText = "Only 64 files at a time - the rest were not queued";
                     else if (!held && receiving) statusText = "Queued until the incoming file is done";
                     if (held && got != 0) HideAsk();
-                    Refresh2();
+                    ShowStatus();
                 });
             });
         }
@@ -1100,7 +1099,7 @@ namespace ShareKIT {
             }
             if (folders && files.Count == 0) {
                 statusText = "Only files can be sent - not drawers or disks";
-                Refresh2();
+                ShowStatus();
                 return;
             }
             // The array is built here, before posting, so the engine thread does not share the
@@ -1124,7 +1123,7 @@ namespace ShareKIT {
                     if (full) SetHint(statusText = "Only 64 files at a time - the rest were not queued", 4);
                     else if (folders) SetHint(statusText = "Only files can be sent - not drawers or disks", 4);
                     if (held && queued == 0) HideAsk();     // nothing to wait for after all
-                    Refresh2();
+                    ShowStatus();
                 });
             });
         }
@@ -1152,7 +1151,7 @@ namespace ShareKIT {
             if (peer == 0) {
                 statusText = peers.Count == 0 ? "No other machine(s) found yet"
                     : "Drop the file on a Nearby machine to send it there";
-                Refresh2();
+                ShowStatus();
                 return;
             }
 
@@ -1199,14 +1198,14 @@ namespace ShareKIT {
                 FlashWindowEx(ref pulse);
                 } catch (Exception) { }         // no user32 (Mono): the banner alone asks
             }
-            Refresh2();
+            ShowStatus();
         }
 
         /// <summary>
         /// A negative value ends the transfer and disarms the close guard, so the next transfer
         /// asks again.
         /// </summary>
-        private void SetProgress(int p) { progress = p; if (p < 0) { quitArmed = false; hint = null; } Refresh2(); }
+        private void SetProgress(int p) { progress = p; if (p < 0) { quitArmed = false; hint = null; } ShowStatus(); }
 
         /// <summary>
         /// One-second hint, used for click feedback.
@@ -1216,7 +1215,7 @@ namespace ShareKIT {
         private void SetHint(string text, int secs) {
             hint = text;
             hintUntil = DateTime.UtcNow.AddSeconds(secs);
-            Refresh2();
+            ShowStatus();
         }
 
         private void AddHistory(string line) {
@@ -1254,7 +1253,7 @@ namespace ShareKIT {
         }
 
         private void ShowOpenButton(bool on) {
-            // Refresh2 runs on every tick, so nothing is resized unless the visibility actually
+            // ShowStatus runs on every tick, so nothing is resized unless the visibility actually
             // changes.
             if (on == openButton.Visible) return;
             openButton.Visible = on;
@@ -1284,7 +1283,7 @@ namespace ShareKIT {
             System.Media.SystemSounds.Beep.Play();
         }
 
-        private void Refresh2() {
+        private void ShowStatus() {
             // While an offer is up the row hides, unless a hint has to be seen.
             statusRow.Visible = offer == null || hint != null;
             // The button shows only while the message of the received file stands.
@@ -1309,11 +1308,11 @@ namespace ShareKIT {
         private void Tick() {
             // Renewed on every tick while a transfer runs.
             try { if (progress >= 0) SetThreadExecutionState(1); } catch (Exception) { }   // no kernel32 under Mono
-            // The hint is cleared here, before Refresh2, so an expired hint is never drawn again.
+            // The hint is cleared here, before ShowStatus, so an expired hint is never drawn again.
             if (hint != null && DateTime.UtcNow >= hintUntil) hint = null;
             Blink(false);
             UpdateLooks();
-            Refresh2();
+            ShowStatus();
         }
 
         // The offer head changes its shade every second.

@@ -225,11 +225,10 @@ namespace ShareKIT
             shownName = Wire.Mark(fileName);
 
             dir = ReceiveDir;                  // may lack the trailing backslash
-            bool toDefault = false;
+            toOther = false;
             v = Wire.HeaderValue(h, "To", 107);
             int dr = v != null ? drawerLabels.IndexOf(v) : -1;
-            if (dr >= 0) { dir = drawerPaths[dr]; toDefault = !string.Equals(v, DirText(ReceiveDir), StringComparison.OrdinalIgnoreCase); }
-            toOther = toDefault;
+            if (dr >= 0) { dir = drawerPaths[dr]; toOther = !string.Equals(v, DirText(ReceiveDir), StringComparison.OrdinalIgnoreCase); }
 
             offeredAt = Wire.Now;
 
@@ -241,7 +240,7 @@ namespace ShareKIT
             }
             lastOffered = "";
 
-            v = Wire.HeaderValue(h, "Name", IdleSecs);
+            v = Wire.HeaderValue(h, "Name", 30);
             SenderName = !string.IsNullOrEmpty(v) ? Wire.Scrub(v) : "someone";
             hasDate = Wire.ParseDate(Wire.HeaderValue(h, "Date", 40),
                                      out dateDays, out dateMinute, out dateTick);
@@ -259,7 +258,7 @@ namespace ShareKIT
             }
 
             State = RecvState.Offered;
-            Status = toDefault
+            Status = toOther
                 ? SenderName + " wants to send\n" + shownName + " (" +
                   Wire.FormatSize(Size) + ") to " + DirText(dir)
                 : SenderName + " wants to send\n" + shownName + " (" +

@@ -9,7 +9,7 @@ namespace ShareKIT
 	/// </summary>
 	internal static class Texts
 	{
-		// Recvs
+		// Receiving
 		internal const string RecvNotOffer = "Rejected a connection that was not an offer";
 		internal const string RecvBadId = "Rejected an offer with a bad id";
 		internal const string RecvBadSize = "Rejected an offer with a bad size";
@@ -50,7 +50,7 @@ namespace ShareKIT
 		internal const string RecvSenderStopped = "The sender stopped - the partial file was removed";
 		internal const string RecvCancelled = "Cancelled {0} from {1}";
 		internal const string RecvCancelledPartial = "Cancelled - the partial file was removed";
-		// Sends
+		// Sending
 		internal const string SendUnreachable = "{0} could not be reached on TCP port {1}";
 		internal const string SendGone = "That machine is no longer nearby";
 		internal const string SendCannotOpen = "Could not open {0}";
@@ -96,11 +96,11 @@ namespace ShareKIT
 		internal const string ReasonClosed = "ShareKIT was closed";
 		internal const string ReasonCannotRename = "cannot rename file";
 		internal const string ReasonTimeout = "timed out";
-		// Trusts
+		// Trust
 		internal const string TrustFull = "Too many trusted machines - this one is not remembered";
-		// Started
+		// Start
 		internal const string AlreadyRunning = "ShareKIT is already running.";
-		// Statuses
+		// Status line
 		internal const string Idle = "Drop files on a machine to send them";
 		internal const string NoAddress = "No address yet - others may not see this one";
 		internal const string Alone = "No other machine(s) found yet";
