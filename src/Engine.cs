@@ -94,7 +94,7 @@ namespace ShareKIT
         bool OpenReceiver()
         {
             for (int i = 0, port = Prefs.Port; i < PortTries && port <= 65535; i++, port++) {
-                if (port == 8485) port++;
+                if (port == Discover.UdpPort) port++;
                 if (Receiver.Init(port, Prefs.ReceiveDir)) { Port = port; return true; }
             }
             Port = 0;
@@ -113,7 +113,7 @@ namespace ShareKIT
                 return "No transfer port is open - port " + Prefs.Port + " and the next ones are taken.";
             if (!Discover.Init(Port, Id, Name, 0)) {
                 Receiver.Shutdown();
-                return "ShareKIT could not listen for other machines (UDP port " + 8485 + ").";
+                return "ShareKIT could not listen for other machines (UDP port " + Discover.UdpPort + ").";
             }
 
             Sender.OwnId   = Id;
@@ -160,7 +160,7 @@ namespace ShareKIT
         {
             if (Receiver.OfferPending && !Trust.Contains(Receiver.SenderId)) {
                 if (Trust.Count < Store.TrustMax) { Trust.Add(Receiver.SenderId); Store.SaveTrust(Trust); Discover.Changed = true; }
-                else if (HistoryAdded != null) HistoryAdded("Too many trusted machines - this one is not remembered");
+                else if (HistoryAdded != null) HistoryAdded(Texts.TrustFull);
             }
             Receiver.Decide(true);
         }
@@ -190,7 +190,7 @@ namespace ShareKIT
         public void SetTrusted(uint id, bool on)
         {
             if (on) { if (!Trust.Contains(id) && Trust.Count < Store.TrustMax) Trust.Add(id);
-                      else if (!Trust.Contains(id) && HistoryAdded != null) HistoryAdded("Too many trusted machines - this one is not remembered"); }
+                      else if (!Trust.Contains(id) && HistoryAdded != null) HistoryAdded(Texts.TrustFull); }
             else    Trust.Remove(id);
             Store.SaveTrust(Trust);
             Discover.Changed = true;
@@ -240,7 +240,7 @@ namespace ShareKIT
             Prefs.ReceiveDir = dir;
             Receiver.ReceiveDir = dir;
             SetDrawers();
-            if (!Store.SavePrefs(Prefs) && StatusChanged != null) StatusChanged("The settings could not be saved");
+            if (!Store.SavePrefs(Prefs) && StatusChanged != null) StatusChanged(Texts.PrefsNotSaved);
         }
 
         // "Don't show this window again": kept in the prefs among the lines Store does not know.
@@ -264,14 +264,14 @@ namespace ShareKIT
         {
             if (port == Port) return;
             if (Receiver.State != RecvState.Idle || Sender.Busy) {
-                if (StatusChanged   != null) StatusChanged("Finish the transfer first - the port was not changed");
+                if (StatusChanged   != null) StatusChanged(Texts.PortInTransfer);
                 if (IdentityChanged != null) IdentityChanged();               // the box shows the old number again
                 return;
             }
             Receiver.Shutdown();
             if (Receiver.Init(port, Prefs.ReceiveDir)) { Port = port; Prefs.Port = port; Store.SavePrefs(Prefs); }
             else {
-                if (StatusChanged != null) StatusChanged("That port could not be opened - the old one stays");
+                if (StatusChanged != null) StatusChanged(Texts.PortFailed);
                 Receiver.Init(Port, Prefs.ReceiveDir);                        // without this receiving stops, silently
             }
             Discover.SetTcpPort(Port);

@@ -32,7 +32,7 @@ namespace ShareKIT {
         /// IdentityChanged handler swap it with the default drop message, but only while one of
         /// those two texts is showing, so other messages stay.
         /// </summary>
-        private const string NoAddress = "No address yet - others may not see this one";
+        private const string NoAddress = Texts.NoAddress;
 
         /// <summary>
         /// WndProc masks the low four bits of wParam before comparing against SysAbout, because the
@@ -238,7 +238,7 @@ namespace ShareKIT {
             historyBox = new GroupBox();
             history = new ListBox();
             timer = new Timer();
-            statusText = "Drop files on a machine to send them";
+            statusText = Texts.Idle;
             progress = -1;
             lookClock = Stopwatch.StartNew();
             blinkSecond = -1;
@@ -264,9 +264,9 @@ namespace ShareKIT {
             using (Label pl = new Label()) {
                 pm.Font = pc.Font = pl.Font = Font;
                 pm.AutoSize = pc.AutoSize = pl.AutoSize = true;
-                pm.Text = "Send file(s)";
-                pc.Text = "Send Clipboard";
-                pl.Text = "Send to:";
+                pm.Text = Texts.SendFile;
+                pc.Text = Texts.SendClipboard;
+                pl.Text = Texts.LabelTo;
                 tileWidth = Math.Max(tileWidth, 10 + Math.Max(
                     pm.PreferredSize.Width + 4 + pc.PreferredSize.Width,
                     pl.PreferredSize.Width + 4 + TextRenderer.MeasureText("Downloads-Downloads", Font).Width));
@@ -308,7 +308,7 @@ namespace ShareKIT {
             // A single click during a transfer only shows a hint; the cancel needs a double-click
             // and runs on the engine.
             status.Click += delegate(object s, EventArgs a) {
-                if (progress >= 0) SetHint("DOUBLE-CLICK TO CANCEL");
+                if (progress >= 0) SetHint(Texts.CancelHint);
             };
             status.DoubleClick += delegate(object s, EventArgs a) {
                 if (progress >= 0) engine.Post(engine.Cancel);
@@ -360,7 +360,7 @@ namespace ShareKIT {
                     // is then lost and the status says so.
                     try { Clipboard.SetText(text); }
                     catch (Exception) {
-                        statusText = "The clipboard could not be used";
+                        statusText = Texts.ClipFailed;
                         ShowStatus();
                     }
                 });
@@ -377,8 +377,8 @@ namespace ShareKIT {
                     FillDetails();
                     // Only the default drop message or the no-address message is swapped, so an
                     // error or transfer message that is showing stays in place.
-                    if (statusText == "Drop files on a machine to send them" || statusText == NoAddress) {
-                        statusText = engine.Discover.OwnAddress != 0 ? "Drop files on a machine to send them" : NoAddress;
+                    if (statusText == Texts.Idle || statusText == NoAddress) {
+                        statusText = engine.Discover.OwnAddress != 0 ? Texts.Idle : NoAddress;
                         ShowStatus();
                     }
                 });
@@ -469,7 +469,7 @@ namespace ShareKIT {
             try {
                 IntPtr menu = GetSystemMenu(Handle, false);
                 AppendMenu(menu, 0x800, UIntPtr.Zero, null);        // separator
-                AppendMenu(menu, 0, (UIntPtr)(uint)SysAbout, "About ShareKIT...");
+                AppendMenu(menu, 0, (UIntPtr)(uint)SysAbout, Texts.MenuAbout);
             } catch (Exception) { }
         }
 
@@ -543,11 +543,11 @@ namespace ShareKIT {
             lines.Controls.Add(box, 0, 2);
             box.Margin = new Padding(0);
 
-            string[] names = { "Accept", "Always", "Decline" };
+            string[] names = { Texts.Accept, Texts.Always, Texts.Decline };
             string[] facts = {
                 "Saves the file and the rest of this drop",
-                "Accepts this file and all later ones from that machine",
-                "Refuses the file and the rest of this drop"
+                Texts.HelpAlways,
+                Texts.HelpDecline
             };
             // Button i runs acts[i] on the engine thread.
             MethodInvoker[] acts = { engine.Accept, engine.Always, engine.Decline };
@@ -592,7 +592,7 @@ namespace ShareKIT {
             box.Controls.Add(askText, 0, 0);
             box.Controls.Add(lines, 0, 1);
             lines.Margin = new Padding(0);
-            string[] names = { "All", "Only this one", "Cancel" };
+            string[] names = { Texts.AskAll, Texts.AskOnly, Texts.AskCancel };
             for (int i = 0; i < 3; i++) {
                 Button b = new Button();
                 b.Text = names[i];
@@ -619,8 +619,8 @@ namespace ShareKIT {
             // example, three marked machines give "the 2 selected machines". AskFirst only allows
             // the question when more than one machine is marked, so the count is at least 1.
             int more = selected.Count > 1 ? selected.Count - 1 : 1;
-            askText.Text = more == 1 ? "Send to the selected machine too?"
-                : string.Format("Send to the {0} selected machines too?", more);
+            askText.Text = more == 1 ? Texts.AskOne
+                : string.Format(Texts.AskMany, more);
             askUp = true;
             askBox.Visible = true;
         }
@@ -641,7 +641,7 @@ namespace ShareKIT {
                 engine.Release(more);
                 // While a file is coming in, the release waits its turn.
                 if (engine.Receiver.Holding) {
-                    Ui(delegate { statusText = "Queued until the incoming file is done"; ShowStatus(); });
+                    Ui(delegate { statusText = Texts.Queued; ShowStatus(); });
                 }
             });
         }
@@ -655,7 +655,7 @@ namespace ShareKIT {
 
         private void BuildDetails() {
             GroupBox box = new FitBox();
-            box.Text = "This Machine";
+            box.Text = Texts.CaptionMe;
             // Only the group caption is bold; the inner grid resets its font so the fields and
             // labels stay normal.
             box.Font = new Font(Font, FontStyle.Bold);
@@ -671,10 +671,10 @@ namespace ShareKIT {
             grid.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
 
             nameBox.Dock = DockStyle.Fill;
-            nameBox.AccessibleName = "My name:";
+            nameBox.AccessibleName = Texts.LabelName;
             nameBox.Name = "name";
             nameBox.MaxLength = 30;
-            tips.SetToolTip(nameBox, "The name other machines see - press Enter to apply");
+            tips.SetToolTip(nameBox, Texts.HelpName);
             nameBox.KeyDown += delegate(object s, KeyEventArgs a) {
                 if (a.KeyCode != Keys.Return) return;
                 a.SuppressKeyPress = true;
@@ -694,7 +694,7 @@ namespace ShareKIT {
             portBox.Anchor = AnchorStyles.Left;
             portBox.AccessibleName = "Port:";
             portBox.Name = "port";
-            tips.SetToolTip(portBox, "The port for incoming files - press Enter to apply");
+            tips.SetToolTip(portBox, Texts.HelpPort);
             portBox.KeyDown += delegate(object s, KeyEventArgs a) {
                 if (a.KeyCode != Keys.Return) return;
                 a.SuppressKeyPress = true;
@@ -702,8 +702,8 @@ namespace ShareKIT {
                 // Rejects non-numbers, 0, values above 65535 and 8485, and puts the current port
                 // back into the box.
                 if (!Wire.ParseUlong(portBox.Text.Trim(), out value)
-                    || value < 1 || value > 65535 || value == 8485) {
-                    statusText = "The port must be 1 to 65535, but not 8485";
+                    || value < 1 || value > 65535 || value == Discover.UdpPort) {
+                    statusText = Texts.PortRange;
                     portBox.Text = engine.Port.ToString();
                     ShowStatus();
                     return;
@@ -719,9 +719,9 @@ namespace ShareKIT {
             };
 
             dirBox.Dock = DockStyle.Fill;
-            dirBox.AccessibleName = "Receive to:";
+            dirBox.AccessibleName = Texts.LabelReceive;
             dirBox.Name = "receive";
-            tips.SetToolTip(dirBox, "Received files are saved in this drawer");
+            tips.SetToolTip(dirBox, Texts.HelpReceive);
             dirBox.KeyDown += delegate(object s, KeyEventArgs a) {
                 if (a.KeyCode != Keys.Return) return;
                 a.SuppressKeyPress = true;
@@ -738,10 +738,10 @@ namespace ShareKIT {
             browse.Size = new Size(TextRenderer.MeasureText("...", Font).Width + 20, dirBox.PreferredHeight + 2);
             browse.Anchor = AnchorStyles.Left;
             browse.UseVisualStyleBackColor = true;
-            tips.SetToolTip(browse, "Received files are saved in this drawer");
+            tips.SetToolTip(browse, Texts.HelpReceive);
             browse.Click += delegate {
                 using (FolderBrowserDialog f = new FolderBrowserDialog()) {
-                    f.Description = "Where received files go";
+                    f.Description = Texts.ReceiveTitle;
                     // The dialog opens on the folder currently in the box.
                     f.SelectedPath = dirBox.Text;
                     if (f.ShowDialog(this) != DialogResult.OK) return;
@@ -751,7 +751,7 @@ namespace ShareKIT {
                 }
             };
 
-            grid.Controls.Add(FieldLabel("My name:"), 0, 0);
+            grid.Controls.Add(FieldLabel(Texts.LabelName), 0, 0);
             grid.Controls.Add(nameBox, 1, 0);
             // The name box spans the browse-button column, since this row has no button.
             grid.SetColumnSpan(nameBox, 2);
@@ -769,11 +769,11 @@ namespace ShareKIT {
             ends.Controls.Add(machine, 0, 0);
             ends.Controls.Add(FieldLabel("Port:"), 1, 0);
             ends.Controls.Add(portBox, 2, 0);
-            grid.Controls.Add(FieldLabel("Machine:"), 0, 1);
+            grid.Controls.Add(FieldLabel(Texts.LabelMachine), 0, 1);
             grid.Controls.Add(ends, 1, 1);
             grid.SetColumnSpan(ends, 2);
 
-            grid.Controls.Add(FieldLabel("Receive to:"), 0, 2);
+            grid.Controls.Add(FieldLabel(Texts.LabelReceive), 0, 2);
             grid.Controls.Add(dirBox, 1, 2);
             grid.Controls.Add(browse, 2, 2);
 
@@ -793,7 +793,7 @@ namespace ShareKIT {
             details.Dock = DockStyle.Fill;
             details.Controls.Add(box);
 
-            historyBox.Text = "Transfer History";
+            historyBox.Text = Texts.TransferHistory;
             historyBox.Font = new Font(Font, FontStyle.Bold);
             history.Font = Font;
             historyBox.Dock = DockStyle.Top;
@@ -819,7 +819,7 @@ namespace ShareKIT {
             checkReport.TextAlign = ContentAlignment.MiddleCenter;
             checkReport.Margin = new Padding(3, 6, 3, 3);
             grid.Controls.Add(checkReport);
-            checkBox.Text = "Check Network";
+            checkBox.Text = Texts.CheckNetwork;
             checkBox.Font = new Font(Font, FontStyle.Bold);
             checkBox.AutoSize = true;
             checkBox.Dock = DockStyle.Fill;
@@ -848,9 +848,9 @@ namespace ShareKIT {
             // Before the first BuildTiles there is no button to relabel; BuildTiles calls this
             // method again once the tile exists.
             if (me == null) return;
-            ToggleLabel(me.Button, reportShown, "Check Network", "Hide Network");
-            tips.SetToolTip(me.Button, reportShown ? "Hides the report below"
-                : "Checks whether this machine can be seen and reached");
+            ToggleLabel(me.Button, reportShown, Texts.CheckNetwork, Texts.HideNetwork);
+            tips.SetToolTip(me.Button, reportShown ? Texts.HelpCheckHide
+                : Texts.HelpCheck);
         }
 
         // Bold while the part it hides is shown.
@@ -870,7 +870,7 @@ namespace ShareKIT {
             uint address = engine.Discover.OwnAddress;
             shareText.Visible = address != 0;
             if (address != 0) shareText.Text = string.Format(
-                "Another computer without ShareKIT? Open\nhttp://{0}:{1} in its web browser.",
+                Texts.ShareFormat,
                 Discover.Address(address), engine.Port);
         }
 
@@ -914,8 +914,8 @@ namespace ShareKIT {
                 : "no address : " + engine.Port;
             me.Fill(engine.Name, 0, Wire.PictureOf(0, 0), own, scale);
             me.PressChanged += delegate { UpdateLooks(); };
-            ToggleLabel(me.PropButton, detailsOn, "Properties", "Hide Properties");
-            tips.SetToolTip(me.PropButton, "Shows or hides the settings of this machine");
+            ToggleLabel(me.PropButton, detailsOn, Texts.Properties, Texts.HideProperties);
+            tips.SetToolTip(me.PropButton, Texts.HelpDetails);
             me.PropButton.Click += delegate { ToggleDetails(); };
             NetworkLabel();
             me.Button.Click += delegate { CheckClicked(); };
@@ -926,9 +926,9 @@ namespace ShareKIT {
             // ApplyRows skip it, since it is not this machine's tile and has id 0.
             if (peers.Count == 0) {
                 string next = engine.Discover.OwnAddress != 0
-                    ? string.Format("Run ShareKIT there, or open\nhttp://{0}:{1}\nin its web browser.",
+                    ? string.Format(Texts.InviteFormat,
                         Discover.Address(engine.Discover.OwnAddress), engine.Port)
-                    : "Run ShareKIT on\nanother computer -\nit appears here.";
+                    : Texts.InviteRun;
                 grid.Controls.Add(Tile.Invitation(tileWidth, scale, "\n\n" + next));
             } else {
                 // The Mark only means anything while actions apply to more
@@ -951,10 +951,10 @@ namespace ShareKIT {
                         bool on = ((CheckBox)s).Checked;
                         engine.Post(delegate { engine.SetTrusted(id, on); });
                     };
-                    t.Button.Text = "Send file(s)";
-                    tips.SetToolTip(t.Button, "Choose files to send to this machine - or drop them on it");
+                    t.Button.Text = Texts.SendFile;
+                    tips.SetToolTip(t.Button, Texts.HelpSend);
                     t.Button.Click += delegate { ChooseFiles(id); };
-                    tips.SetToolTip(t.ClipButton, "Sends the text in the clipboard to that machine");
+                    tips.SetToolTip(t.ClipButton, Texts.HelpSendClipboard);
                     t.ClipButton.Click += delegate { SendClipboard(id); };
                     t.SetDrawers(p.Drawers, p.Pick);
                     // The drawer list index goes to the engine as the chosen target drawer.
@@ -1020,7 +1020,7 @@ namespace ShareKIT {
             // The new setting is saved through the engine; the window changes at once without
             // waiting.
             engine.Post(delegate { engine.SetDetails(on); });
-            ToggleLabel(me.PropButton, detailsOn, "Properties", "Hide Properties");
+            ToggleLabel(me.PropButton, detailsOn, Texts.Properties, Texts.HideProperties);
             ApplyDetails();
         }
 
@@ -1043,7 +1043,7 @@ namespace ShareKIT {
         private void ChooseFiles(uint peer) {
             if (askUp) { System.Media.SystemSounds.Beep.Play(); return; }
             using (OpenFileDialog f = new OpenFileDialog()) {
-                f.Title = "Choose the files to send";
+                f.Title = Texts.ChooseFiles;
                 f.Multiselect = true;
                 if (f.ShowDialog(this) != DialogResult.OK) return;
                 // The dialog is modal, but engine events still arrive while it is open and can
@@ -1057,12 +1057,12 @@ namespace ShareKIT {
         // not change what leaves this machine.
         private void SendClipboard(uint peer) {
             if (askUp) { System.Media.SystemSounds.Beep.Play(); return; }
-            // Stays empty when the clipboard holds no text; the engine then reports result 1.
+            // Stays empty when the clipboard holds no text; the engine then reports ClipEmpty.
             string text = "";
             try {
                 if (Clipboard.ContainsText()) text = Clipboard.GetText();
             } catch (Exception) {
-                statusText = "The clipboard could not be used";     // held by another program
+                statusText = Texts.ClipFailed;     // held by another program
                 ShowStatus();
                 return;
             }
@@ -1076,10 +1076,10 @@ namespace ShareKIT {
                 int got = engine.SendClip(text, peer, held);
                 bool receiving = engine.Receiver.Holding;
                 Ui(delegate {
-                    if (got == 1) statusText = "The clipboard holds no text";
-                    else if (got == 2) statusText = "The clipboard text is too long - 64kB at most";
-                    else if (got == 3) statusText = "Only 64 files at a time - the rest were not queued";
-                    else if (!held && receiving) statusText = "Queued until the incoming file is done";
+                    if (got == Engine.ClipEmpty) statusText = Texts.ClipEmpty;
+                    else if (got == Engine.ClipTooLong) statusText = Texts.ClipTooLong;
+                    else if (got == Engine.ClipFull) statusText = Texts.TooManyFiles;
+                    else if (!held && receiving) statusText = Texts.Queued;
                     if (held && got != 0) HideAsk();
                     ShowStatus();
                 });
@@ -1098,7 +1098,7 @@ namespace ShareKIT {
                 else files.Add(path);
             }
             if (folders && files.Count == 0) {
-                statusText = "Only files can be sent - not drawers or disks";
+                statusText = Texts.OnlyFiles;
                 ShowStatus();
                 return;
             }
@@ -1117,11 +1117,11 @@ namespace ShareKIT {
                 }
                 bool receiving = engine.Receiver.Holding;
                 Ui(delegate {
-                    if (!held && queued > 0 && receiving) statusText = "Queued until the incoming file is done";
+                    if (!held && queued > 0 && receiving) statusText = Texts.Queued;
                     // The assignment sets both the status text and a 4-second hint with the same
                     // words, so the message outlasts the hint.
-                    if (full) SetHint(statusText = "Only 64 files at a time - the rest were not queued", 4);
-                    else if (folders) SetHint(statusText = "Only files can be sent - not drawers or disks", 4);
+                    if (full) SetHint(statusText = Texts.TooManyFiles, 4);
+                    else if (folders) SetHint(statusText = Texts.OnlyFiles, 4);
                     if (held && queued == 0) HideAsk();     // nothing to wait for after all
                     ShowStatus();
                 });
@@ -1149,8 +1149,8 @@ namespace ShareKIT {
             // With exactly one peer, a drop anywhere on the window goes to it.
             if (peer == 0 && peers.Count == 1) peer = peers[0].Id;
             if (peer == 0) {
-                statusText = peers.Count == 0 ? "No other machine(s) found yet"
-                    : "Drop the file on a Nearby machine to send it there";
+                statusText = peers.Count == 0 ? Texts.Alone
+                    : Texts.DropOnMachine;
                 ShowStatus();
                 return;
             }
@@ -1170,7 +1170,7 @@ namespace ShareKIT {
             // without a newline leaves the body empty.
             string flat = text == null ? "" : Wire.Unmark(text, 40);
             int cut = flat.IndexOf('\n');
-            offerHead.Text = text == null ? "" : string.Format("INCOMING FILE - {0}:",
+            offerHead.Text = text == null ? "" : string.Format(Texts.OfferHead,
                 cut < 0 ? flat : flat.Substring(0, cut));
             offerText.Text = cut < 0 ? "" : flat.Substring(cut + 1);
             // Shades the head right away instead of waiting for the next second.
@@ -1237,7 +1237,7 @@ namespace ShareKIT {
             statusRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             statusRow.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
             // The status strip is at least as tall as the button.
-            openButton.Text = "Open drawer";
+            openButton.Text = Texts.OpenDrawer;
             openButton.AutoSize = true;
             openButton.UseVisualStyleBackColor = true;
             openButton.Margin = new Padding(4, 0, 0, 0);
@@ -1246,7 +1246,7 @@ namespace ShareKIT {
             // its height when the button appears.
             status.Height = Math.Max(status.Height, openButton.PreferredSize.Height);
             openButton.Visible = false;
-            tips.SetToolTip(openButton, "Opens the drawer the received file was saved in");
+            tips.SetToolTip(openButton, Texts.HelpOpenDrawer);
             openButton.Click += delegate { OpenDrawer(); };
             statusRow.Controls.Add(status, 0, 0);
             statusRow.Controls.Add(openButton, 1, 0);
@@ -1298,7 +1298,7 @@ namespace ShareKIT {
             }
             if (progress >= 0) {
                 status.Set(statusText, progress / 100.0);
-                tips.SetToolTip(status, "Double-click to cancel the transfer");
+                tips.SetToolTip(status, Texts.HelpGauge);
                 return;
             }
             status.Set(statusText, -1);
@@ -1329,7 +1329,7 @@ namespace ShareKIT {
         private void About() {
             using (Form f = new Form())
             using (Font bodyBold = new Font(Font, FontStyle.Bold)) {
-                f.Text = "About ShareKIT";
+                f.Text = Texts.AboutTitle;
                 f.Font = Font;
                 f.FormBorderStyle = FormBorderStyle.FixedDialog;
                 f.MaximizeBox = f.MinimizeBox = false;
@@ -1381,7 +1381,7 @@ namespace ShareKIT {
                     lines.Controls.Add(line);
                 }
                 Button ok = new Button();
-                ok.Text = "Awesome!";
+                ok.Text = Texts.AboutButton;
                 ok.AutoSize = true;
                 ok.Anchor = AnchorStyles.None;
                 ok.UseVisualStyleBackColor = true;
@@ -1468,7 +1468,7 @@ namespace ShareKIT {
             if (a.CloseReason == CloseReason.UserClosing && progress >= 0 && !quitArmed) {
                 quitArmed = true;
                 a.Cancel = true;
-                SetHint("A transfer is running - Quit again to abort it");
+                SetHint(Texts.QuitAgain);
             }
         }
     }

@@ -206,21 +206,21 @@ namespace ShareKIT
         {
             string h = Wire.Text(header, 0, headerLength);
             if (!h.StartsWith("SKIT/1 OFFER", StringComparison.Ordinal))
-            { Reject("SKIT/1 ERROR not an offer\n\n", "Rejected a connection that was not an offer"); return; }
+            { Reject("SKIT/1 ERROR not an offer\n\n", Texts.RecvNotOffer); return; }
 
             string v = Wire.HeaderValue(h, "Id", 107);
             uint id;
             if (!Wire.ParseHex(v, out id) || id == 0)
-            { Reject("SKIT/1 ERROR bad id\n\n", "Rejected an offer with a bad id"); return; }
+            { Reject("SKIT/1 ERROR bad id\n\n", Texts.RecvBadId); return; }
             SenderId = id;
 
             v = Wire.HeaderValue(h, "Size", 107);
             if (!Wire.ParseUlong(v, out id) || id == 0 || (long)id >= 4294967295L)
-            { Reject("SKIT/1 ERROR bad size\n\n", "Rejected an offer with a bad size"); return; }
+            { Reject("SKIT/1 ERROR bad size\n\n", Texts.RecvBadSize); return; }
             Size = id;
 
             v = Wire.HeaderValue(h, "File", 107);
-            if (v == null) { Reject("SKIT/1 ERROR no file name\n\n", "Rejected an offer without a file name"); return; }
+            if (v == null) { Reject("SKIT/1 ERROR no file name\n\n", Texts.RecvNoName); return; }
             fileName = Wire.WindowsName(v);
             shownName = Wire.Mark(fileName);
 
@@ -241,7 +241,7 @@ namespace ShareKIT
             lastOffered = "";
 
             v = Wire.HeaderValue(h, "Name", 30);
-            SenderName = !string.IsNullOrEmpty(v) ? Wire.Scrub(v) : "someone";
+            SenderName = !string.IsNullOrEmpty(v) ? Wire.Scrub(v) : Texts.RecvSomeone;
             hasDate = Wire.ParseDate(Wire.HeaderValue(h, "Date", 40),
                                      out dateDays, out dateMinute, out dateTick);
 
@@ -358,7 +358,7 @@ namespace ShareKIT
         {
             if (Size > 65536)
             { Reject("SKIT/1 ERROR bad size\n\n",
-                     "Rejected an offer with a bad size"); return; }
+                     Texts.RecvBadSize); return; }
 
             clipCharset = charset;
             clip = new byte[Size];
@@ -415,13 +415,13 @@ namespace ShareKIT
             file = null;
             if (flushFail != null)
             { AbortTransfer("SKIT/1 ERROR disk write failed\n\n",
-                "Disk write failed - the partial file was removed");
+                Texts.RecvWriteFailed);
               return; }
 
             try { File.Move(partPath, finalPath); }
             catch (Exception)
             { AbortTransfer("SKIT/1 ERROR cannot rename\n\n",
-                  "Could not rename the received file - it was removed");
+                  Texts.RecvRenameFailed);
               return; }
             partPath = "";
             bool inRun = InRun;                 // asked before LastFile names this file
@@ -469,11 +469,11 @@ namespace ShareKIT
                   : Client.Receive(buffer, 0, (int)want, SocketFlags.None, out e);
             if (e == SocketError.WouldBlock) return;
             if (e != SocketError.Success || n <= 0)
-            { AbortTransfer(null, "The connection broke - the partial file was removed"); return; }
+            { AbortTransfer(null, Texts.RecvBroke); return; }
             if (clip == null) {
                 try { file.Write(buffer, 0, n); }
                 catch (IOException) { AbortTransfer("SKIT/1 ERROR disk write failed\n\n",
-                    "Disk write failed - the partial file was removed"); return; }
+                    Texts.RecvWriteFailed); return; }
             }
 
             Received += n;
@@ -686,7 +686,7 @@ namespace ShareKIT
             {
                 if (IsGet()) { HandleGet(); return; }
                 Reject("SKIT/1 ERROR headers too long\n\n",
-                       "Rejected an offer with oversized headers");
+                       Texts.RecvTooLong);
                 return;
             }
             SocketError e;
@@ -702,7 +702,7 @@ namespace ShareKIT
             if (IsGet()) { HandleGet(); return; }
             if (end != headerLength)
             { Reject("SKIT/1 ERROR data before accept\n\n",
-                     "Rejected a sender that did not wait"); return; }
+                     Texts.RecvDidNotWait); return; }
             HandleOffer();
         }
 
@@ -814,7 +814,7 @@ namespace ShareKIT
                 SocketError e;
                 Client.Receive(header, 0, 16, SocketFlags.None, out e);
                 CloseClient();
-                SetStatus("The offer was withdrawn");
+                SetStatus(Texts.RecvWithdrawn);
                 NoteFinished();
                 break;
             }
@@ -834,7 +834,7 @@ namespace ShareKIT
                 {
                     if (headerLength == 0) { CloseClient(); break; }   // a probe, not a failure
                     Reject("SKIT/1 ERROR timeout\n\n",
-                           "A connection sent no offer and was dropped");
+                           Texts.RecvNoOffer);
                 }
                 break;
             case RecvState.Offered:
@@ -843,13 +843,13 @@ namespace ShareKIT
                     Status = "No answer to " + shownName + " from " + SenderName;
                     NoteFinished();
                     SendLine(Client, "SKIT/1 DECLINE timeout\n\n");
-                    CloseClient(); SetStatus("The offer timed out");
+                    CloseClient(); SetStatus(Texts.RecvTimedOut);
                 }
                 break;
             case RecvState.Data:
                 if (now - lastActivity > IdleSecs)
                     AbortTransfer("SKIT/1 ERROR timeout\n\n",
-                        "The sender stopped - the partial file was removed");
+                        Texts.RecvSenderStopped);
                 break;
             case RecvState.Serving:
                 if (now - lastActivity > IdleSecs) EndServing();
@@ -864,7 +864,7 @@ namespace ShareKIT
             if (State != RecvState.Data) return false;
             string note = "Cancelled " + shownName + " from " + SenderName;
             AbortTransfer("SKIT/1 ERROR cancelled\n\n",
-                          "Cancelled - the partial file was removed");
+                          Texts.RecvCancelledPartial);
             runCount = 0;               // the run dies with the drag
             Summary = note;
             return true;

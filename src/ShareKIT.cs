@@ -81,7 +81,7 @@ namespace ShareKIT {
             }
             caption.Font = new Font(Font.FontFamily, Font.Size * 0.85f);
             caption.ForeColor = SystemColors.GrayText;
-            caption.Text = mine ? "This Machine" : "Nearby";
+            caption.Text = mine ? Texts.CaptionMe : Texts.CaptionPeer;
             name.Font = new Font(Font, FontStyle.Bold);
             // Capping the name at one line's height and the inner width turns long names into an
             // ellipsis instead of wrapping.
@@ -96,7 +96,7 @@ namespace ShareKIT {
             row.Anchor = AnchorStyles.None;
             row.Margin = new Padding(0);
             address.Anchor = AnchorStyles.Left;
-            TrustedBox.Text = "trusted";
+            TrustedBox.Text = Texts.Trusted;
             TrustedBox.AutoSize = true;
             TrustedBox.Margin = new Padding(6, 0, 0, 0);
             row.Controls.Add(address);
@@ -122,7 +122,7 @@ namespace ShareKIT {
             }
             else {
                 Label toLabel = new Label();
-                toLabel.Text = "Send to:";
+                toLabel.Text = Texts.LabelTo;
                 toLabel.AutoSize = true;
                 toLabel.Anchor = AnchorStyles.Left;
                 toLabel.Margin = new Padding(0, 6, 4, 0);
@@ -152,7 +152,7 @@ namespace ShareKIT {
             ClipButton.AutoSize = true;
             ClipButton.Margin = new Padding(4, 4, 0, 0);
             ClipButton.UseVisualStyleBackColor = true;
-            ClipButton.Text = "Send Clipboard";
+            ClipButton.Text = Texts.SendClipboard;
             ClipButton.Visible = !mine;
             buttons.Controls.Add(Button);
             buttons.Controls.Add(ClipButton);
@@ -171,13 +171,13 @@ namespace ShareKIT {
             }
             if (tips != null) {
                 if (!mine)
-                    tips.SetToolTip(TrustedBox, "Files from this machine are accepted without asking");
+                    tips.SetToolTip(TrustedBox, Texts.HelpTrusted);
                 if (!mine)
-                    tips.SetToolTip(Mark, "Click to select it, to send to several machines at once");
+                    tips.SetToolTip(Mark, Texts.HelpFace);
                 if (!mine)
-                    tips.SetToolTip(To, "Where the files go on that machine");
+                    tips.SetToolTip(To, Texts.HelpTo);
                 foreach (Control c in new Control[] { this, layout, caption, picture, name, kind })
-                    tips.SetToolTip(c, mine ? "Shows or hides the settings of this machine" : marks ? "Click to select it, to send to several machines at once" : null);
+                    tips.SetToolTip(c, mine ? Texts.HelpDetails : marks ? Texts.HelpFace : null);
             }
 
             // Every passive part of the card forwards clicks and press state, so the whole card
