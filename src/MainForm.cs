@@ -437,8 +437,7 @@ namespace ShareKIT {
                 gridSize.Width + SystemInformation.VerticalScrollBarWidth,
                 Math.Max(gridSize.Height - over, Math.Min(gridSize.Height, 120)));
             // Measured again after the tile view changed, then turned into a window size.
-            Size rootNeeds = root.GetPreferredSize(Size.Empty);
-            Size whole = SizeFromClientSize(rootNeeds);
+            Size whole = SizeFromClientSize(root.GetPreferredSize(Size.Empty));
             root.PerformLayout();
 
             Size fitted = Size;
@@ -476,10 +475,9 @@ namespace ShareKIT {
         // The About entry of the system menu, and the window's resize rules.
         protected override void WndProc(ref Message m) {
             if (m.Msg == WmSysCommand) {
-                IntPtr which = m.WParam;
                 // The handled command returns without default processing; any other system command
                 // goes on to base.WndProc.
-                if ((which.ToInt64() & 0xfff0) == SysAbout) { About(); return; }
+                if ((m.WParam.ToInt64() & 0xfff0) == SysAbout) { About(); return; }
             }
             base.WndProc(ref m);
 
@@ -1267,16 +1265,16 @@ namespace ShareKIT {
                 // is opened; if that is gone too, or Explorer fails to start, the window beeps.
                 if (Environment.OSVersion.Platform == PlatformID.Unix) {
                     // Mono has no Explorer: the desktop's own opener shows the folder.
-                    System.Diagnostics.Process.Start("xdg-open", "\"" + Path.GetDirectoryName(openFile) + "\"");
+                    Process.Start("xdg-open", "\"" + Path.GetDirectoryName(openFile) + "\"");
                     return;
                 }
                 if (File.Exists(openFile)) {
-                    System.Diagnostics.Process.Start("explorer.exe", "/select,\"" + openFile + "\"");
+                    Process.Start("explorer.exe", "/select,\"" + openFile + "\"");
                     return;
                 }
                 string dir = Path.GetDirectoryName(openFile);
                 if (Directory.Exists(dir)) {
-                    System.Diagnostics.Process.Start("explorer.exe", "\"" + dir + "\"");
+                    Process.Start("explorer.exe", "\"" + dir + "\"");
                     return;
                 }
             } catch (Exception) { }
@@ -1375,7 +1373,7 @@ namespace ShareKIT {
                             link.LinkArea = new LinkArea("Made on AmiKit: distro.example".Length - "distro.example".Length, "distro.example".Length);
                         link.LinkClicked += delegate {
                             // If the browser cannot be started, the click simply does nothing.
-                            try { System.Diagnostics.Process.Start(url); } catch (Exception) { }
+                            try { Process.Start(url); } catch (Exception) { }
                         };
                     }
                     lines.Controls.Add(line);

@@ -1,11 +1,9 @@
 using System;
 using System.Drawing;
 using System.IO;
-using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
-using Microsoft.Win32;
 
 namespace ShareKIT
 {
@@ -27,13 +25,13 @@ namespace ShareKIT
 		/// Returns null rather than throwing when the embedded icon is missing, so callers must
 		/// allow for a window without an icon.
 		/// </summary>
-		internal static System.Drawing.Icon AppIcon() {
+		internal static Icon AppIcon() {
 			// The resource name must match the manifest name exactly, case included, or the stream
 			// comes back null.
-			using (System.IO.Stream s = typeof(Program).Assembly.GetManifestResourceStream("ShareKIT.ico")) {
+			using (Stream s = typeof(Program).Assembly.GetManifestResourceStream("ShareKIT.ico")) {
 				// The stream is disposed on leaving the using block, so the icon must be built
 				// from it before then.
-				return s != null ? new System.Drawing.Icon(s) : null;
+				return s != null ? new Icon(s) : null;
 			}
 		}
 
@@ -48,7 +46,7 @@ namespace ShareKIT
 			bool owner;
 			// With initiallyOwned set to true, owner comes back true only for the first instance;
 			// a second instance gets the same mutex without owning it.
-			using (System.Threading.Mutex once = new System.Threading.Mutex(true, "Local\\ShareKIT", out owner)) {
+			using (Mutex once = new Mutex(true, "Local\\ShareKIT", out owner)) {
 				if (!owner) {
 					MessageBox.Show(Texts.AlreadyRunning, "ShareKIT", MessageBoxButtons.OK, MessageBoxIcon.Information);
 					// A distinct non-zero exit code tells a launcher that another copy was already

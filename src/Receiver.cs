@@ -70,9 +70,9 @@ namespace ShareKIT
         private uint runSender;             // the last completed file, for
         private uint runCount;              // recognising a later file in the
         private long runBytes;              // same drag
-        private System.Net.IPAddress clientAddress;
+        private IPAddress clientAddress;
         private long runDoneAt;             // tick the last file was renamed into
-        private System.Net.IPAddress runAddress;
+        private IPAddress runAddress;
         private bool toOther;               // this offer asked for a drawer
                                             // other than the default
 
@@ -215,7 +215,7 @@ namespace ShareKIT
             SenderId = id;
 
             v = Wire.HeaderValue(h, "Size", 107);
-            if (!Wire.ParseUlong(v, out id) || id == 0 || (long)id >= 4294967295L)
+            if (!Wire.ParseUlong(v, out id) || id == 0 || id >= 4294967295L)
             { Reject("SKIT/1 ERROR bad size\n\n", Texts.RecvBadSize); return; }
             Size = id;
 
@@ -306,7 +306,7 @@ namespace ShareKIT
                 finalPath = ChooseFinalPath();
                 if (finalPath == null) return false;
                 partPath = finalPath + ".part";
-                file = new System.IO.FileStream(partPath, FileMode.Create,
+                file = new FileStream(partPath, FileMode.Create,
                                       FileAccess.Write, FileShare.None, 65536);
                 return true;
             } catch (Exception) { partPath = ""; return false; }  // the catch covers Path.Combine/ChooseFinalPath too
@@ -409,7 +409,7 @@ namespace ShareKIT
                 FinishClip();
                 return;
             }
-            System.Exception flushFail = null;
+            Exception flushFail = null;
             try { file.Close(); }
             catch (IOException e) { flushFail = e; }
             file = null;
@@ -444,12 +444,11 @@ namespace ShareKIT
             Changed = true;
             NoteFinished();
 
-            long now = Wire.Now;
             if (inRun) { runCount++; runBytes += Size; }
             else       { runCount = 1; runBytes = Size; }
             runSender = SenderId;
             runAddress = clientAddress;
-            runDoneAt = now;
+            runDoneAt = Wire.Now;
             if (runCount > 1)
                 Status = "Received " + runCount + " files in " + to +
                          " (" + Wire.FormatSize(runBytes) + ") from " + SenderName;
